@@ -108,7 +108,7 @@ namespace WeekPlate.Tests
         public void ShoppingListMergesIngredientsOfPlannedRecipesOnly()
         {
             var store = new Store();
-            foreach (var day in store.Week.ToList()) store.Assign(day.DayName, 0);
+            foreach (var day in store.Week) store.Assign(day.DayName, 0);
             var soup = store.AddRecipe("Soup", "", "Onion - 1\ncarrot - 2", 2);
             var stew = store.AddRecipe("Stew", "", " onion  - 2", 2);
             store.AddRecipe("Cake", "", "onion - 9\nsugar - 1 cup", 2);
