@@ -72,11 +72,11 @@ namespace WeekPlate.Core
             try
             {
                 Directory.CreateDirectory(folder);
-                if (File.Exists(_path))
+                if (File.Exists(_path) || File.Exists(_backupPath))
                 {
-                    // If the primary fails validation, the backup is tried next; only when both
-                    // fail does the store fall back to seed data, and saving is then disabled so
-                    // neither damaged file gets overwritten.
+                    // If the primary is missing or fails validation, the backup is tried next; only
+                    // when both fail does the store fall back to seed data, and saving is then
+                    // disabled so neither damaged file gets overwritten.
                     if (!TryLoad(_path))
                     {
                         if (!File.Exists(_backupPath) || !TryLoad(_backupPath))

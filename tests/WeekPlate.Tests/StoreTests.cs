@@ -36,7 +36,7 @@ namespace WeekPlate.Tests
         private void WriteFiles(string primary, string backup)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_primary));
-            File.WriteAllText(_primary, primary);
+            if (primary != null) File.WriteAllText(_primary, primary);
             File.WriteAllText(_backup, backup);
         }
 
@@ -122,16 +122,19 @@ namespace WeekPlate.Tests
             Assert.Equal(new[] { "Soup", "Stew" }, list[0].FromRecipes);
         }
 
-        [Fact]
-        public void BrokenPrimaryIsRestoredFromTheBackup()
+        [Theory]
+        [InlineData("<store><recipes>")]
+        [InlineData(null)] // primary missing, e.g. after an interrupted replace
+        public void BrokenPrimaryIsRestoredFromTheBackup(string primary)
         {
-            WriteFiles("<store><recipes>", GoodBackup);
+            WriteFiles(primary, GoodBackup);
 
             var store = new Store();
 
             Assert.Equal("From backup", store.Recipes.Single().Title);
             Assert.True(store.Week.Single(d => d.DayName == "Friday").Cooked);
             Assert.Equal(GoodBackup, File.ReadAllText(_primary));
+            Assert.Equal(GoodBackup, File.ReadAllText(_backup));
             Assert.Equal(4, store.AddRecipe("Next", "", "", 2).Id);
         }
 
