@@ -67,8 +67,7 @@ namespace WeekPlate
                 DetailBox.Text = string.Empty;
                 return;
             }
-            Recipe recipe = _store.FindRecipe(row.Id);
-            ShowRecipeDetails(recipe);
+            ShowRecipeDetails(_store.FindRecipe(row.Id));
         }
 
         private void ShowRecipeDetails(Recipe recipe)
@@ -141,7 +140,7 @@ namespace WeekPlate
                 // DayCard_Click passes this day name to ToggleCooked.
                 card.Tag = plan.DayName;
                 card.Cursor = Cursors.Hand;
-                card.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(DayCard_Click);
+                card.MouseLeftButtonDown += DayCard_Click;
 
                 StackPanel panel = new StackPanel();
                 TextBlock dayLabel = new TextBlock();

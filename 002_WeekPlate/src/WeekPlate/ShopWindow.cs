@@ -16,7 +16,7 @@ namespace WeekPlate
                 ShopRow row = new ShopRow();
                 row.Name = item.Name;
                 // The recipes that use an item are listed, joined by ", ".
-                string fromLine = string.Join(", ", item.FromRecipes.ToArray());
+                string fromLine = string.Join(", ", item.FromRecipes);
                 // For example: "500 g  ·  Soup, Stew". When there are no amounts, the separator is
                 // left out so the line does not start with it.
                 row.Detail = (string.IsNullOrEmpty(item.Amounts) ? string.Empty : item.Amounts + "  ·  ") + fromLine;
