@@ -12,8 +12,8 @@ namespace WeekPlate
         public PromptWindow()
         {
             InitializeComponent();
-            // These defaults are what a cancelled dialog reports. Difficulty 2 matches DiffBox's
-            // initial text.
+            // These defaults are what a cancelled dialog reports. Difficulty 2 matches
+            // DifficultyBox's initial text.
             TitleValue = string.Empty;
             NotesValue = string.Empty;
             LinesValue = string.Empty;
@@ -40,7 +40,7 @@ namespace WeekPlate
             int difficulty;
             // Text that does not parse falls back to 2. The value is then clamped to 1..5, so "9"
             // becomes 5 and "0" becomes 1.
-            if (!int.TryParse(DiffBox.Text, out difficulty))
+            if (!int.TryParse(DifficultyBox.Text, out difficulty))
                 difficulty = 2;
             if (difficulty < 1) difficulty = 1;
             if (difficulty > 5) difficulty = 5;
